@@ -1,0 +1,1166 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace ID3
+{
+    public class MediaInfo : IDisposable
+    {
+        /// <summary>
+        /// Ordered to match the rows of BitRateTable. "0000" and "1111" are absent, so they map to
+        /// no bit rate.
+        /// </summary>
+        private static readonly string[] BitRateIndexes = new string[]
+        {
+            "0001", "0010", "0011", "0100", "0101", "0110", "0111",
+            "1000", "1001", "1010", "1011", "1100", "1101", "1110"
+        };
+
+        // Columns: MPEG-1 layer 1, layer 2, layer 3, MPEG-2/2.5 layer 1, layer 2 and 3 (kbit/s).
+        private static readonly int[,] BitRateTable = new int[,]
+        {
+            { 32, 32, 32, 32, 8 },
+            { 64, 48, 40, 48, 16 },
+            { 96, 56, 48, 56, 24 },
+            { 128, 64, 56, 64, 32 },
+            { 160, 80, 64, 80, 40 },
+            { 192, 96, 80, 96, 48 },
+            { 224, 112, 96, 112, 56 },
+            { 256, 128, 112, 128, 64 },
+            { 288, 160, 128, 144, 80 },
+            { 320, 192, 160, 160, 96 },
+            { 352, 224, 192, 176, 112 },
+            { 384, 256, 224, 192, 128 },
+            { 416, 320, 256, 224, 144 },
+            { 448, 384, 320, 256, 160 }
+        };
+
+        private bool xingAfterHeader;
+        private bool loadPlayTime;
+        private bool frameChainBroken;
+        private double duration;
+        private int head;
+        private int mp3Begin;
+        private int tail;
+        private int xingHead;
+        private int bitRate;
+        private int sampling;
+        private string versionBits;
+        private string lameTag;
+        private string dna;
+        private string hash;
+        private string fileName;
+        private string layerBits;
+        private string protectionBit;
+        private string bitRateBits;
+        private string samplingBits;
+        private string paddingBit;
+        private string channelModeBits;
+
+        public MediaInfo(byte[] buffer)
+        {
+            this.versionBits = string.Empty;
+            this.layerBits = string.Empty;
+            this.protectionBit = string.Empty;
+            this.bitRateBits = string.Empty;
+            this.samplingBits = string.Empty;
+            this.paddingBit = string.Empty;
+            this.channelModeBits = string.Empty;
+            this.lameTag = string.Empty;
+            this.head = -1;
+            this.xingHead = -1;
+            this.loadPlayTime = true;
+            this.dna = string.Empty;
+            this.hash = string.Empty;
+            this.fileName = string.Empty;
+            this.Load(buffer);
+        }
+
+        public MediaInfo(string file) : this(file, true)
+        {
+        }
+
+        public MediaInfo(string file, bool loadPlayTime)
+        {
+            this.versionBits = string.Empty;
+            this.layerBits = string.Empty;
+            this.protectionBit = string.Empty;
+            this.bitRateBits = string.Empty;
+            this.samplingBits = string.Empty;
+            this.paddingBit = string.Empty;
+            this.channelModeBits = string.Empty;
+            this.lameTag = string.Empty;
+            this.head = -1;
+            this.xingHead = -1;
+            this.loadPlayTime = true;
+            this.dna = string.Empty;
+            this.hash = string.Empty;
+            this.fileName = string.Empty;
+            // Any failure to open, read or parse is swallowed, leaving the empty defaults.
+            try
+            {
+                this.fileName = file;
+                this.loadPlayTime = loadPlayTime;
+                byte[] buffer = null;
+                using (TagStream stream = new TagStream(file, System.IO.FileMode.Open))
+                {
+                    buffer = new byte[stream.Length];
+                    stream.Read(buffer, 0, buffer.Length);
+                }
+                this.Load(buffer);
+                buffer = null;
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>
+        /// No data is parsed, so the format strings stay empty, and only Duration, BitRate and
+        /// Sampling carry values.
+        /// </summary>
+        public MediaInfo(double duration, int bitrate, int sampling)
+        {
+            this.versionBits = string.Empty;
+            this.layerBits = string.Empty;
+            this.protectionBit = string.Empty;
+            this.bitRateBits = string.Empty;
+            this.samplingBits = string.Empty;
+            this.paddingBit = string.Empty;
+            this.channelModeBits = string.Empty;
+            this.lameTag = string.Empty;
+            this.head = -1;
+            this.xingHead = -1;
+            this.loadPlayTime = true;
+            this.dna = string.Empty;
+            this.hash = string.Empty;
+            this.fileName = string.Empty;
+            this.duration = duration;
+            this.bitRate = bitrate;
+            this.sampling = sampling;
+        }
+
+        /// <summary>
+        /// Accepts "Xing" or "Info" at frameHead plus the side-info offset. Failing that, it scans
+        /// the next 250 positions, which reads up to 256 bytes past that offset. A shorter buffer
+        /// throws, and callers catch it. Both paths set xingHead.
+        /// </summary>
+        public bool CheckXingHead(byte[] info, int frameHead)
+        {
+            int offset = this.GetXingOffset();
+            Encoding.ASCII.GetString(info, frameHead + offset, 4);
+            int num2 = frameHead + offset;
+            if ((((info[num2] == 0x58) && (info[num2 + 1] == 0x69)) && ((info[num2 + 2] == 110) && (info[num2 + 3] == 0x67))) || (((info[num2] == 0x49) && (info[num2 + 1] == 110)) && ((info[num2 + 2] == 0x66) && (info[num2 + 3] == 0x6f))))
+            {
+                this.xingHead = frameHead + offset;
+                return true;
+            }
+            num2 += 4;
+            for (int i = 0; i < 250; i++)
+            {
+                if ((((info[num2] == 0x58) && (info[num2 + 1] == 0x69)) && ((info[num2 + 2] == 110) && (info[num2 + 3] == 0x67))) || (((info[num2] == 0x49) && (info[num2 + 1] == 110)) && ((info[num2 + 2] == 0x66) && (info[num2 + 3] == 0x6f))))
+                {
+                    this.xingHead = num2;
+                    this.xingAfterHeader = true;
+                    return true;
+                }
+                num2++;
+            }
+            return false;
+        }
+
+        public void Dispose()
+        {
+            GC.SuppressFinalize(this);
+        }
+
+        ~MediaInfo()
+        {
+            this.Dispose();
+        }
+
+        /// <summary>
+        /// Searches backwards for "APETAG" twice, with the second search starting just before the
+        /// first match. num3 counts every byte stepped over in both searches, and 121 is taken off
+        /// when any match was found.
+        /// </summary>
+        public int GetAPELength(byte[] Info)
+        {
+            int num = 0;
+            int index = Info.Length - 1;
+            int num3 = 0;
+            bool flag = false;
+            while (num != 2)
+            {
+                bool found = true;
+                while ((Info[index] != 'G') || ((((Info[index - 1] != 'A') || (Info[index - 2] != 'T')) || (Info[index - 3] != 'E')) || ((Info[index - 4] != 'P') || (Info[index - 5] != 'A'))))
+                {
+                    num3++;
+                    index--;
+                    if (index < 5)
+                    {
+                        found = false;
+                        break;
+                    }
+                }
+                if (found)
+                {
+                    index--;
+                    flag = true;
+                }
+                num++;
+            }
+            if (flag)
+            {
+                return (num3 - 0x79);
+            }
+            return 0;
+        }
+
+        public string GetHashByByteCount(byte[] buffer, int byteCount)
+        {
+            int count = byteCount;
+            // Clamps to the inclusive audio range. mp3Begin 100, tail 999 and byteCount 2000 hash
+            // 900 bytes.
+            if ((this.mp3Begin + count) > this.tail)
+            {
+                count = (this.tail - this.mp3Begin) + 1;
+            }
+            if (count <= 0)
+            {
+                return string.Empty;
+            }
+            return this.ComputeHash(buffer, this.mp3Begin, count);
+        }
+
+        public string GetHashByFrameCount(byte[] buffer, int frameCount)
+        {
+            int num = (this.Tail - this.mp3Begin) + 1;
+            int num2 = 0;
+            int index = this.mp3Begin;
+            while (num2 < frameCount)
+            {
+                if (index >= this.Tail)
+                {
+                    break;
+                }
+                index += this.GetFrameLength(buffer, index);
+                num2++;
+            }
+            // Once the walk has moved forward, this holds, so the hash covers mp3Begin through
+            // index inclusive.
+            if ((this.tail - index) < num)
+            {
+                num = (index - this.mp3Begin) + 1;
+            }
+            return this.ComputeHash(buffer, this.mp3Begin, num);
+        }
+
+        public double GetMp3Duration(byte[] info)
+        {
+            double num = -1.0;
+            try
+            {
+                int num2;
+                int num3 = 0;
+                if (this.xingHead >= 0)
+                {
+                    int samplePerFrame = this.GetSamplePerFrame(this.versionBits, this.layerBits);
+                    double num5 = this.GetSamplingRate(this.versionBits, this.samplingBits);
+                    num3 = this.GetXingFrames(info, this.xingHead);
+                    if (num3 > 0)
+                    {
+                        // Seconds = frames × samples per frame / sample rate. For example, 10000 ×
+                        // 1152 / 44100 ≈ 261.2 s.
+                        num = (num3 * samplePerFrame) / num5;
+                    }
+                    else
+                    {
+                        float num7 = this.GetBitRate(this.bitRateBits, this.versionBits, this.layerBits);
+                        // Uses the whole buffer length, tags included. For example, 4,000,000
+                        // bytes / 128000 bit/s × 8 = 250 s.
+                        num = (info.Length / num7) * 8f;
+                    }
+                }
+                else if (this.IsVbriHeader(info, this.mp3Begin))
+                {
+                    int samplePerFrame = this.GetSamplePerFrame(this.versionBits, this.layerBits);
+                    double num9 = this.GetSamplingRate(this.versionBits, this.samplingBits);
+                    num = (this.GetVBRiFrames(info, this.mp3Begin) * samplePerFrame) / num9;
+                }
+                else
+                {
+                    int num10 = this.mp3Begin;
+                    while (num10 < this.Tail)
+                    {
+                        num2 = this.GetFrameLength(info, num10);
+                        if (num2 < 0)
+                        {
+                            // Walking stopped on a bad header, but a valid three-frame run exists
+                            // further on. The count from the walk is therefore incomplete.
+                            if (this.FindFrameChain(info, num10))
+                            {
+                                this.frameChainBroken = true;
+                            }
+                            break;
+                        }
+                        num10 += num2;
+                        num3++;
+                    }
+                    num2 = this.GetSamplePerFrame(this.versionBits, this.layerBits);
+                    double num8 = this.GetSamplingRate(this.versionBits, this.samplingBits);
+                    num = (num3 * num2) / num8;
+                }
+                // A broken frame chain overrides the count above. Duration becomes the audio byte
+                // span divided by the first frame's bit rate, times 8.
+                if (this.frameChainBroken)
+                {
+                    float num6 = this.GetBitRate(this.bitRateBits, this.versionBits, this.layerBits);
+                    num = ((this.tail - this.mp3Begin) / num6) * 8f;
+                }
+            }
+            catch
+            {
+            }
+            return num;
+        }
+
+        /// <summary>
+        /// Layer "11", "10" and "01" are Layers I, II and III. Layer III has 1152 samples for
+        /// MPEG-1 and 576 otherwise, and the reserved layer gives -1.
+        /// </summary>
+        public int GetSamplePerFrame(string version, string layer)
+        {
+            int num = -1;
+            if (layer == "11")
+            {
+                return 0x180;
+            }
+            if (layer == "10")
+            {
+                return 0x480;
+            }
+            if (layer == "01")
+            {
+                num = (version == "11") ? 0x480 : 0x240;
+            }
+            return num;
+        }
+
+        public int GetVBRiFrames(byte[] info, int frameHead)
+        {
+            // Reads a big-endian count from bytes 18 to 21 after frameHead.
+            return ((((((info[frameHead + 0x12] & 0xff) << 0x18) | ((info[frameHead + 0x13] & 0xff) << 0x10)) | ((info[frameHead + 20] & 0xff) << 8)) | (info[frameHead + 0x15] & 0xff)));
+        }
+
+        public int GetXingFrames(byte[] info, int xingHead)
+        {
+            byte[] buffer;
+            int num = -1;
+            try
+            {
+                byte[] buffer2;
+                buffer2 = BitConverter.GetBytes(BitConverter.ToInt32(info, xingHead + 4));
+                Array.Reverse(buffer2);
+                // The flags word is big-endian. Bit 0 set means the frame count field at
+                // xingHead+8 is present; without it the method returns -1, and GetMp3Duration then
+                // falls back to the bit rate.
+                if ((BitConverter.ToInt32(buffer2, 0) & 1) != 1)
+                {
+                    return num;
+                }
+                buffer = new byte[] { info[xingHead + 8], info[xingHead + 9], info[xingHead + 10], info[xingHead + 11] };
+                num = ((((buffer[0] & 0xff) << 0x18) | ((buffer[1] & 0xff) << 0x10)) | ((buffer[2] & 0xff) << 8)) | (buffer[3] & 0xff);
+                // Needs 250 bytes from xingHead. A shorter tail throws into the catch, which
+                // returns the frame count without a LAME tag.
+                int num2 = Encoding.ASCII.GetString(info, xingHead, 250).ToUpper().ToUpper().IndexOf("LAME");
+                if (num2 > 0)
+                {
+                    // lameTag is set only when the four characters after "LAME" convert to a
+                    // number. Otherwise the exception skips the assignment, and num keeps the
+                    // frame count already read.
+                    Convert.ToSingle(Encoding.ASCII.GetString(info, (xingHead + num2) + 4, 4).ToUpper());
+                    this.lameTag = Encoding.ASCII.GetString(info, xingHead + num2, 8).ToUpper();
+                }
+            }
+            catch
+            {
+            }
+            return num;
+        }
+
+        private void Load(byte[] data)
+        {
+            try
+            {
+                // Order matters. Leading tags set mp3Begin, the header search sets the format
+                // fields, and the tail is fixed before hashing and timing. An exception at any
+                // step leaves the later fields at their defaults.
+                this.SkipId3v2Tag(data, ref this.mp3Begin);
+                this.SkipApeTag(data, ref this.mp3Begin);
+                // If no three-frame run starts at mp3Begin, the whole buffer is scanned from byte
+                // 0. When nothing is found, mp3Begin stays where the tag skipping left it.
+                if (((this.mp3Begin + 2) > data.Length) || !this.LocateFrameHeader(data, this.mp3Begin))
+                {
+                    this.SearchMp3FrameHeader(data, 0);
+                }
+                this.FindTail(data, ref this.tail);
+                this.TrimApeTag(data, ref this.tail);
+                // The range is inclusive of tail, hence the +1. DNA hashes only the audio, while
+                // Hash covers the whole buffer, tags included.
+                int num = (this.tail - this.mp3Begin) + 1;
+                if (num > 0)
+                {
+                    this.dna = this.ComputeHash(data, this.mp3Begin, num);
+                }
+                this.hash = this.ComputeHash(data, 0, data.Length);
+                // With loadPlayTime false, duration, sampling and bitRate stay 0.
+                if (this.loadPlayTime)
+                {
+                    this.duration = this.GetMp3Duration(data);
+                    this.sampling = this.GetSamplingRate(this.versionBits, this.samplingBits);
+                    this.bitRate = this.GetBitRate(this.bitRateBits, this.versionBits, this.layerBits);
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Rereads the file and returns the first offset up to mp3Begin that has a Xing/Info tag or
+        /// starts a three-frame run, or 0. CheckXingHead may update xingHead on the way.
+        /// </summary>
+        private int FindMp3Begin()
+        {
+            int num = 0;
+            try
+            {
+                int num2;
+                byte[] buffer = null;
+                using (TagStream stream = new TagStream(this.fileName, System.IO.FileMode.Open))
+                {
+                    buffer = new byte[stream.Length];
+                    stream.Read(buffer, 0, buffer.Length);
+                }
+                if (buffer != null)
+                {
+                    num2 = 0;
+                    while (num2 <= this.mp3Begin)
+                    {
+                        int headLength = this.GetFrameLength(buffer, num2);
+                        if (headLength > 0)
+                        {
+                            if (this.CheckXingHead(buffer, num2))
+                            {
+                                return num2;
+                            }
+                            int num4 = this.GetFrameLength(buffer, num2 + headLength);
+                            if ((num4 > 0) && (this.GetFrameLength(buffer, num2 + headLength + num4) > 0))
+                            {
+                                num = num2;
+                                break;
+                            }
+                        }
+                        num2++;
+                    }
+                }
+            }
+            catch
+            {
+            }
+            return num;
+        }
+
+        private void ReadFrameHeader(byte[] data, int offset)
+        {
+            // Builds a 32-character string of the four header bytes, most significant bit first,
+            // so index 0 is the top bit of the first byte. For FF FB 90 64 this gives version
+            // "11", layer "01", protection "1", bit rate index "1001", sampling "00" and padding
+            // "0".
+            char[] array = (Convert.ToString(data[offset], 2).PadLeft(8, '0') + Convert.ToString(data[offset + 1], 2).PadLeft(8, '0') + Convert.ToString(data[offset + 2], 2).PadLeft(8, '0') + Convert.ToString(data[offset + 3], 2).PadLeft(8, '0')).ToCharArray();
+            this.versionBits = this.GetBits(array, 11, 2);
+            this.layerBits = this.GetBits(array, 13, 2);
+            this.protectionBit = this.GetBits(array, 15, 1);
+            this.bitRateBits = this.GetBits(array, 0x10, 4);
+            this.samplingBits = this.GetBits(array, 20, 2);
+            this.paddingBit = this.GetBits(array, 0x16, 1);
+        }
+
+        private string GetBits(char[] bits, int start, int count)
+        {
+            string str = string.Empty;
+            for (int i = 0; i < count; i++)
+            {
+                if ((bits.Length - start) <= i)
+                {
+                    return str;
+                }
+                str = str + bits[i + start].ToString();
+            }
+            return str;
+        }
+
+        /// <summary>
+        /// Returns Hz. Any version other than "11" or "10" takes the third set of rates.
+        /// </summary>
+        private int GetSamplingRate(string version, string samplingIndex)
+        {
+            float num = -1f;
+            if (version == "11")
+            {
+                if (samplingIndex == "00")
+                {
+                    num = 44.1f;
+                }
+                else if (samplingIndex == "01")
+                {
+                    num = 48f;
+                }
+                else if (samplingIndex == "10")
+                {
+                    num = 32f;
+                }
+            }
+            else if (version == "10")
+            {
+                if (samplingIndex == "00")
+                {
+                    num = 22.05f;
+                }
+                else if (samplingIndex == "01")
+                {
+                    num = 24f;
+                }
+                else if (samplingIndex == "10")
+                {
+                    num = 16f;
+                }
+            }
+            else
+            {
+                if (samplingIndex == "00")
+                {
+                    num = 11.025f;
+                }
+                else if (samplingIndex == "01")
+                {
+                    num = 12f;
+                }
+                else if (samplingIndex == "10")
+                {
+                    num = 8f;
+                }
+            }
+            // Convert.ToInt32 rounds to nearest, so a float product such as 44.1 × 1000 still
+            // yields 44100. An unknown sampling index yields -1.
+            return Convert.ToInt32((num > 0f) ? (num * 1000f) : num);
+        }
+
+        private int GetBitRate(string bitRateIndex, string version, string layer)
+        {
+            int num = -1;
+            // A row is the position of the index in BitRateIndexes: "0001" is row 0 and "1110" is
+            // row 13. Returns bit/s, or -1 when the index, version or layer has no entry.
+            int row = Array.IndexOf(BitRateIndexes, bitRateIndex);
+            if (row >= 0)
+            {
+                int column = -1;
+                if (version == "11")
+                {
+                    if (layer == "11")
+                    {
+                        column = 0;
+                    }
+                    else if (layer == "10")
+                    {
+                        column = 1;
+                    }
+                    else if (layer == "01")
+                    {
+                        column = 2;
+                    }
+                }
+                else if ((version == "10") || (version == "00"))
+                {
+                    if (layer == "11")
+                    {
+                        column = 3;
+                    }
+                    else if ((layer == "10") || (layer == "01"))
+                    {
+                        column = 4;
+                    }
+                }
+                if (column >= 0)
+                {
+                    num = BitRateTable[row, column];
+                }
+            }
+            if (num > 0)
+            {
+                return num * 1000;
+            }
+            return num;
+        }
+
+        private int GetFrameLength(byte[] data, int offset)
+        {
+            int num = -1;
+            // Needs four readable bytes, an 11-bit sync (0xFF followed by the top three bits set)
+            // and a bit rate index other than 1111. Index 0000 also ends as -1, since GetBitRate
+            // has no row for it.
+            if (((data.Length > (offset + 3)) && (data[offset] == 0xff)) && (((data[offset + 1] & 0xe0) == 0xe0) && ((data[offset + 2] & 0xf0) != 240)))
+            {
+                char[] array = (Convert.ToString(data[offset], 2).PadLeft(8, '0') + Convert.ToString(data[offset + 1], 2).PadLeft(8, '0') + Convert.ToString(data[offset + 2], 2).PadLeft(8, '0') + Convert.ToString(data[offset + 3], 2).PadLeft(8, '0')).ToCharArray();
+                string version = this.GetBits(array, 11, 2);
+                string layer = this.GetBits(array, 13, 2);
+                string bitRateIndex = this.GetBits(array, 0x10, 4);
+                string samplingIndex = this.GetBits(array, 20, 2);
+                string padding = this.GetBits(array, 0x16, 1);
+                int num2 = this.GetBitRate(bitRateIndex, version, layer);
+                float num3 = this.GetSamplingRate(version, samplingIndex);
+                int num4 = this.GetSamplePerFrame(version, layer);
+                if (((num2 > 0) && (num3 > 0f)) && (num4 > 0))
+                {
+                    // The frame length is samples/8 × bit rate / sample rate, plus one byte when
+                    // padded. samples/8 is integer division, but num3 is a float, so the rest is
+                    // float division before Math.Floor. For MPEG-1 Layer III at 128000 bit/s and
+                    // 44100 Hz: floor(144 × 128000 / 44100) = floor(417.96) = 417, or 418 with
+                    // padding.
+                    num = (int)Math.Floor((num4 / 8) * num2 / num3) + ((padding == "1") ? 1 : 0);
+                }
+            }
+            return num;
+        }
+
+        private int ReadBigEndianInt32(byte[] data, int offset)
+        {
+            int num = 0;
+            try
+            {
+                // BitConverter reads little-endian on the usual .NET platforms, so reversing the
+                // bytes gives a big-endian read. Out-of-range offsets return 0.
+                byte[] buffer = new byte[] { data[offset + 3], data[offset + 2], data[offset + 1], data[offset + 0] };
+                num = BitConverter.ToInt32(buffer, 0);
+            }
+            catch
+            {
+            }
+            return num;
+        }
+
+        private void SkipId3v2Tag(byte[] data, ref int position)
+        {
+            if (Encoding.ASCII.GetString(data, 0, 3).ToUpper() == "ID3")
+            {
+                // mp3Begin becomes bytes 6 to 9 read as a plain big-endian integer.
+                position = this.ReadBigEndianInt32(data, 6);
+            }
+        }
+
+        private void SkipApeTag(byte[] data, ref int position)
+        {
+            if (data.Length > (position + 0x20))
+            {
+                int num;
+                // Skips a leading APE tag only when another "APETAGEX" lies 32 bytes before its
+                // stated end. More than 32 bytes must follow position.
+                if (Encoding.ASCII.GetString(data, position, 8).ToUpper() == "APETAGEX")
+                {
+                    num = this.ReadBigEndianInt32(data, position + 12);
+                    if (Encoding.ASCII.GetString(data, (position + num) - 0x20, 8).ToUpper() == "APETAGEX")
+                    {
+                        position += num;
+                    }
+                }
+            }
+        }
+
+        private void TrimApeTag(byte[] data, ref int position)
+        {
+            // Looks for a 32-byte APE footer ending at tail, reads its size as little-endian and
+            // checks for a header right before the tagged block. For example, tail 9999 and size
+            // 1000 check 9968 and 8968, then move tail to 8967. Tail must be at least 31, or the
+            // negative index throws.
+            if (Encoding.ASCII.GetString(data, position - 0x1f, 8).ToUpper() == "APETAGEX")
+            {
+                int num = BitConverter.ToInt32(data, (position - 0x1f) + 12);
+                if (Encoding.ASCII.GetString(data, (position - num) - 0x1f, 8).ToUpper() == "APETAGEX")
+                {
+                    position -= num + 0x20;
+                }
+            }
+        }
+
+        private void FindTail(byte[] data, ref int position)
+        {
+            if ((data.Length >= 0x80) && (Encoding.ASCII.GetString(data, data.Length - 0x80, 3).ToUpper() == "TAG"))
+            {
+                // Tail is the inclusive index of the last audio byte. With a 5000-byte buffer
+                // ending in a 128-byte "TAG" block, it is 4871.
+                position = (data.Length - 0x80) - 1;
+            }
+            else
+            {
+                position = data.Length - 1;
+            }
+        }
+
+        private bool LocateFrameHeader(byte[] data, int offset)
+        {
+            int headLength = this.GetFrameLength(data, offset);
+            // Requires three consecutive valid frames, so stray 0xFF bytes in other data are not
+            // taken as a header.
+            if (headLength > 0)
+            {
+                int num2 = this.GetFrameLength(data, offset + headLength);
+                if ((num2 > 0) && (this.GetFrameLength(data, (offset + headLength) + num2) > 0))
+                {
+                    // CheckXingHead runs before ReadFrameHeader. GetXingOffset therefore sees the
+                    // header fields left by an earlier call, or empty strings on the first call,
+                    // which give an offset of 21. When a Xing or Info tag is found, that first
+                    // frame is left out of the audio, so mp3Begin and DNA start at the next frame.
+                    if (this.CheckXingHead(data, offset))
+                    {
+                        this.mp3Begin = offset + headLength;
+                    }
+                    else
+                    {
+                        this.mp3Begin = offset;
+                    }
+                    this.head = offset;
+                    // When the tag was found by the forward scan and not at the side-info
+                    // position, the header fields are read from mp3Begin rather than from offset.
+                    if (this.xingAfterHeader)
+                    {
+                        this.ReadFrameHeader(data, this.mp3Begin);
+                    }
+                    else
+                    {
+                        this.ReadFrameHeader(data, offset);
+                    }
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        private bool IsFrameChain(byte[] data, int offset)
+        {
+            int headLength = this.GetFrameLength(data, offset);
+            if (headLength > 0)
+            {
+                int num2 = this.GetFrameLength(data, offset + headLength);
+                if ((num2 > 0) && (this.GetFrameLength(data, (offset + headLength) + num2) > 0))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        private bool FindFrameChain(byte[] data, int offset)
+        {
+            while (offset < this.tail)
+            {
+                if (this.IsFrameChain(data, offset))
+                {
+                    return true;
+                }
+                offset++;
+            }
+            return false;
+        }
+
+        private int GetXingOffset()
+        {
+            int num;
+            if (this.versionBits == "11")
+            {
+                if (this.channelModeBits == "11")
+                {
+                    num = 0x11;
+                }
+                else
+                {
+                    num = 0x20;
+                }
+            }
+            else if (this.channelModeBits == "11")
+            {
+                num = 9;
+            }
+            else
+            {
+                num = 0x11;
+            }
+            // A protection bit of "0" always gives offset 6. Otherwise it is 4 header bytes plus
+            // the side-info size chosen above.
+            if (this.protectionBit == "0")
+            {
+                return 6;
+            }
+            return (4 + num);
+        }
+
+        public bool IsVbriHeader(byte[] info, int frameHead)
+        {
+            byte[] bytes = new byte[4];
+            if ((frameHead + 7) < info.Length)
+            {
+                bytes[0] = info[frameHead + 4];
+                bytes[1] = info[frameHead + 5];
+                bytes[2] = info[frameHead + 6];
+                bytes[3] = info[frameHead + 7];
+                // Encoding.Default is the system ANSI code page. The match ignores case and
+                // surrounding spaces.
+                return (Encoding.Default.GetString(bytes).Trim().ToLower() == "vbri");
+            }
+            return false;
+        }
+
+        public double GetDurationByBitRate(byte[] info, int frameHead)
+        {
+            int apelength = this.GetAPELength(info);
+            int num2 = (info.Length - 0x80) - apelength;
+            // 128 bytes are always subtracted, whether or not a TAG block exists. The division is
+            // integer: 3,999,872 bytes at 128000 bit/s gives 31, then 248 s. A zero BitRate throws
+            // DivideByZeroException.
+            return (num2 / this.BitRate) * 8;
+        }
+
+        /// <summary>
+        /// Marks each position just after 0xFF followed by a byte above 0xFB, plus the buffer end,
+        /// and stores the distances between marks. It returns true only if every distance equals
+        /// the next one. It allocates two int arrays as long as the buffer.
+        /// </summary>
+        public bool IsConstantFrameSpacing(byte[] Info)
+        {
+            int index = 0;
+            bool flag = true;
+            int[] numArray = new int[Info.Length];
+            int[] numArray2 = new int[Info.Length];
+            int num = 0;
+            while (true)
+            {
+                if ((Info[index] == 0xff) && (Info[index + 1] > 0xfb))
+                {
+                    flag = false;
+                }
+                index++;
+                if ((index < (Info.Length - 2)) && flag)
+                {
+                    continue;
+                }
+                numArray[num] = index;
+                if (num > 0)
+                {
+                    numArray2[num] = index - numArray[num - 1];
+                }
+                else
+                {
+                    numArray2[num] = index;
+                }
+                flag = true;
+                num++;
+                if (index >= Info.Length)
+                {
+                    break;
+                }
+            }
+            bool flag2 = true;
+            for (int i = 0; i < num; i++)
+            {
+                if (numArray2[i] != numArray2[i + 1])
+                {
+                    flag2 = false;
+                }
+            }
+            return flag2;
+        }
+
+        /// <summary>
+        /// Returns the MD5 digest as Base64, 24 characters. Null or empty data gives an empty
+        /// string.
+        /// </summary>
+        private string ComputeHash(byte[] data, int offset, int count)
+        {
+            if ((data == null) || (data.Length == 0))
+            {
+                return string.Empty;
+            }
+            MD5CryptoServiceProvider provider = new MD5CryptoServiceProvider();
+            return Convert.ToBase64String(provider.ComputeHash(data, offset, count));
+        }
+
+        public void SearchMp3FrameHeader(byte[] Info, int index)
+        {
+            for (int i = index; i < Info.Length; i++)
+            {
+                if (this.LocateFrameHeader(Info, i))
+                {
+                    break;
+                }
+            }
+        }
+
+        public int BitRate
+        {
+            get
+            {
+                return this.bitRate;
+            }
+        }
+
+        public string CopyRight
+        {
+            get
+            {
+                string str2;
+                string str = string.Empty;
+                if ((str2 = this.channelModeBits) == null)
+                {
+                    return str;
+                }
+                if (str2 != "00")
+                {
+                    if (str2 == "01")
+                    {
+                        str = "合法";
+                    }
+                    return str;
+                }
+                return "不合法";
+            }
+        }
+
+        public string DNA
+        {
+            get
+            {
+                return this.dna;
+            }
+        }
+
+        public double Duration
+        {
+            get
+            {
+                return this.duration;
+            }
+        }
+
+        public long FrameLength
+        {
+            get
+            {
+                long num2;
+                long num = -1L;
+                try
+                {
+                    if (this.versionBits == "11")
+                    {
+                        if (this.layerBits == "11")
+                        {
+                            num2 = 0x30L;
+                        }
+                        else
+                        {
+                            num2 = 0x90L;
+                        }
+                    }
+                    else if (this.layerBits == "11")
+                    {
+                        num2 = 0x18L;
+                    }
+                    else
+                    {
+                        num2 = 0x48L;
+                    }
+                    // The coefficients are samples per frame / 8 for the header read, and the
+                    // division is integer. 144 × 128000 / 44100 + 1 = 418. A zero Sampling throws
+                    // into the catch and returns -1.
+                    num = Convert.ToInt64((num2 * this.BitRate) / this.Sampling + 1L);
+                }
+                catch
+                {
+                }
+                return num;
+            }
+        }
+
+        public string Hash
+        {
+            get
+            {
+                return this.hash;
+            }
+        }
+
+        public int Head
+        {
+            get
+            {
+                return this.head;
+            }
+        }
+
+        public int XingHead
+        {
+            get
+            {
+                return this.xingHead;
+            }
+        }
+
+        public string LameTag
+        {
+            get
+            {
+                if (string.IsNullOrEmpty(this.lameTag))
+                {
+                    this.lameTag = "";
+                }
+                return this.lameTag;
+            }
+        }
+
+        public string LayerVersion
+        {
+            get
+            {
+                string str = string.Empty;
+                if (this.layerBits == "11")
+                {
+                    return (str + "Layer 1");
+                }
+                if (this.layerBits == "10")
+                {
+                    return (str + "Layer 2");
+                }
+                if (this.layerBits == "01")
+                {
+                    str = str + "Layer 3";
+                }
+                return str;
+            }
+        }
+
+        /// <summary>
+        /// Re-derives the start from the file only when mp3Begin is negative.
+        /// </summary>
+        public int Mp3Begin
+        {
+            get
+            {
+                if (this.mp3Begin < 0)
+                {
+                    this.mp3Begin = this.FindMp3Begin();
+                }
+                return this.mp3Begin;
+            }
+        }
+
+        public string MpegVersion
+        {
+            get
+            {
+                string str = string.Empty;
+                if (this.versionBits == "11")
+                {
+                    return (str + "MPEG-1");
+                }
+                if (this.versionBits == "10")
+                {
+                    return (str + "MPEG-2");
+                }
+                if (this.versionBits == "00")
+                {
+                    str = str + "MPEG-2.5";
+                }
+                return str;
+            }
+        }
+
+        public string Original
+        {
+            get
+            {
+                string str2;
+                string str = string.Empty;
+                if ((str2 = this.channelModeBits) == null)
+                {
+                    return str;
+                }
+                if (str2 != "00")
+                {
+                    if (str2 == "01")
+                    {
+                        str = "原版";
+                    }
+                    return str;
+                }
+                return "非原版";
+            }
+        }
+
+        public int Padding
+        {
+            get
+            {
+                int num = 0;
+                if (this.paddingBit == "1")
+                {
+                    num = 1;
+                }
+                return num;
+            }
+        }
+
+        public int Sampling
+        {
+            get
+            {
+                return this.sampling;
+            }
+        }
+
+        public string SoundTrack
+        {
+            get
+            {
+                string str2;
+                string str = string.Empty;
+                if ((str2 = this.channelModeBits) != null)
+                {
+                    if (str2 == "00")
+                    {
+                        return "立体声";
+                    }
+                    if (str2 == "01")
+                    {
+                        return "联合立体声";
+                    }
+                    if (str2 == "10")
+                    {
+                        return "双声道";
+                    }
+                    if (str2 == "11")
+                    {
+                        str = "单声道";
+                    }
+                }
+                return str;
+            }
+        }
+
+        public int Tail
+        {
+            get
+            {
+                return this.tail;
+            }
+        }
+    }
+}
