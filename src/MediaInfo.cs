@@ -247,11 +247,11 @@ namespace ID3
                 index += this.GetFrameLength(buffer, index);
                 num2++;
             }
-            // Once the walk has moved forward, this holds, so the hash covers mp3Begin through
-            // index inclusive.
+            // Once the walk has moved forward, this holds. index is the first byte after the last
+            // counted frame, so the hash covers mp3Begin up to index, exclusive.
             if ((this.tail - index) < num)
             {
-                num = (index - this.mp3Begin) + 1;
+                num = index - this.mp3Begin;
             }
             return this.ComputeHash(buffer, this.mp3Begin, num);
         }
@@ -476,8 +476,8 @@ namespace ID3
         {
             // Builds a 32-character string of the four header bytes, most significant bit first,
             // so index 0 is the top bit of the first byte. For FF FB 90 64 this gives version
-            // "11", layer "01", protection "1", bit rate index "1001", sampling "00" and padding
-            // "0".
+            // "11", layer "01", protection "1", bit rate index "1001", sampling "00", padding "0"
+            // and channel mode "01".
             char[] array = (Convert.ToString(data[offset], 2).PadLeft(8, '0') + Convert.ToString(data[offset + 1], 2).PadLeft(8, '0') + Convert.ToString(data[offset + 2], 2).PadLeft(8, '0') + Convert.ToString(data[offset + 3], 2).PadLeft(8, '0')).ToCharArray();
             this.versionBits = this.GetBits(array, 11, 2);
             this.layerBits = this.GetBits(array, 13, 2);
@@ -485,6 +485,7 @@ namespace ID3
             this.bitRateBits = this.GetBits(array, 0x10, 4);
             this.samplingBits = this.GetBits(array, 20, 2);
             this.paddingBit = this.GetBits(array, 0x16, 1);
+            this.channelModeBits = this.GetBits(array, 0x18, 2);
         }
 
         private string GetBits(char[] bits, int start, int count)
@@ -717,10 +718,10 @@ namespace ID3
                 int num2 = this.GetFrameLength(data, offset + headLength);
                 if ((num2 > 0) && (this.GetFrameLength(data, (offset + headLength) + num2) > 0))
                 {
-                    // CheckXingHead runs before ReadFrameHeader. GetXingOffset therefore sees the
-                    // header fields left by an earlier call, or empty strings on the first call,
-                    // which give an offset of 21. When a Xing or Info tag is found, that first
-                    // frame is left out of the audio, so mp3Begin and DNA start at the next frame.
+                    // The header at offset is read first, so GetXingOffset works from this frame's
+                    // fields. When a Xing or Info tag is found, that first frame is left out of the
+                    // audio, so mp3Begin and DNA start at the next frame.
+                    this.ReadFrameHeader(data, offset);
                     if (this.CheckXingHead(data, offset))
                     {
                         this.mp3Begin = offset + headLength;
@@ -825,9 +826,8 @@ namespace ID3
             int apelength = this.GetAPELength(info);
             int num2 = (info.Length - 0x80) - apelength;
             // 128 bytes are always subtracted, whether or not a TAG block exists. The division is
-            // integer: 3,999,872 bytes at 128000 bit/s gives 31, then 248 s. A zero BitRate throws
-            // DivideByZeroException.
-            return (num2 / this.BitRate) * 8;
+            // floating point: 3,999,872 bytes at 128000 bit/s gives 249.992 s.
+            return (num2 / (double)this.BitRate) * 8;
         }
 
         /// <summary>
