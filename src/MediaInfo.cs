@@ -56,6 +56,8 @@ namespace ID3
         private string samplingBits;
         private string paddingBit;
         private string channelModeBits;
+        private string copyrightBit;
+        private string originalBit;
 
         public MediaInfo(byte[] buffer)
         {
@@ -244,7 +246,12 @@ namespace ID3
                 {
                     break;
                 }
-                index += this.GetFrameLength(buffer, index);
+                int frameLength = this.GetFrameLength(buffer, index);
+                if (frameLength <= 0)
+                {
+                    break;
+                }
+                index += frameLength;
                 num2++;
             }
             // Once the walk has moved forward, this holds. index is the first byte after the last
@@ -476,8 +483,8 @@ namespace ID3
         {
             // Builds a 32-character string of the four header bytes, most significant bit first,
             // so index 0 is the top bit of the first byte. For FF FB 90 64 this gives version
-            // "11", layer "01", protection "1", bit rate index "1001", sampling "00", padding "0"
-            // and channel mode "01".
+            // "11", layer "01", protection "1", bit rate index "1001", sampling "00", padding "0",
+            // channel mode "01", copyright "0" and original "1".
             char[] array = (Convert.ToString(data[offset], 2).PadLeft(8, '0') + Convert.ToString(data[offset + 1], 2).PadLeft(8, '0') + Convert.ToString(data[offset + 2], 2).PadLeft(8, '0') + Convert.ToString(data[offset + 3], 2).PadLeft(8, '0')).ToCharArray();
             this.versionBits = this.GetBits(array, 11, 2);
             this.layerBits = this.GetBits(array, 13, 2);
@@ -486,6 +493,8 @@ namespace ID3
             this.samplingBits = this.GetBits(array, 20, 2);
             this.paddingBit = this.GetBits(array, 0x16, 1);
             this.channelModeBits = this.GetBits(array, 0x18, 2);
+            this.copyrightBit = this.GetBits(array, 0x1c, 1);
+            this.originalBit = this.GetBits(array, 0x1d, 1);
         }
 
         private string GetBits(char[] bits, int start, int count)
@@ -655,8 +664,9 @@ namespace ID3
         {
             if (Encoding.ASCII.GetString(data, 0, 3).ToUpper() == "ID3")
             {
-                // mp3Begin becomes bytes 6 to 9 read as a plain big-endian integer.
-                position = this.ReadBigEndianInt32(data, 6);
+                // mp3Begin becomes the 10-byte header plus the tag size, which bytes 6 to 9 hold as
+                // four 7-bit groups, most significant first.
+                position = 10 + ((data[6] & 0x7f) << 21) + ((data[7] & 0x7f) << 14) + ((data[8] & 0x7f) << 7) + (data[9] & 0x7f);
             }
         }
 
@@ -666,10 +676,11 @@ namespace ID3
             {
                 int num;
                 // Skips a leading APE tag only when another "APETAGEX" lies 32 bytes before its
-                // stated end. More than 32 bytes must follow position.
+                // stated end. More than 32 bytes must follow position. The size at byte 12 is
+                // little-endian and leaves out the 32-byte header.
                 if (Encoding.ASCII.GetString(data, position, 8).ToUpper() == "APETAGEX")
                 {
-                    num = this.ReadBigEndianInt32(data, position + 12);
+                    num = BitConverter.ToInt32(data, position + 12) + 0x20;
                     if (Encoding.ASCII.GetString(data, (position + num) - 0x20, 8).ToUpper() == "APETAGEX")
                     {
                         position += num;
@@ -831,9 +842,9 @@ namespace ID3
         }
 
         /// <summary>
-        /// Marks each position just after 0xFF followed by a byte above 0xFB, plus the buffer end,
-        /// and stores the distances between marks. It returns true only if every distance equals
-        /// the next one. It allocates two int arrays as long as the buffer.
+        /// Marks each position just after 0xFF followed by a byte above 0xFB, plus the scan end two
+        /// bytes before the buffer end, and stores the distances between marks. It returns true only
+        /// if every distance equals the next one. It allocates two int arrays as long as the buffer.
         /// </summary>
         public bool IsConstantFrameSpacing(byte[] Info)
         {
@@ -864,13 +875,13 @@ namespace ID3
                 }
                 flag = true;
                 num++;
-                if (index >= Info.Length)
+                if (index >= (Info.Length - 2))
                 {
                     break;
                 }
             }
             bool flag2 = true;
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < (num - 1); i++)
             {
                 if (numArray2[i] != numArray2[i + 1])
                 {
@@ -890,8 +901,10 @@ namespace ID3
             {
                 return string.Empty;
             }
-            MD5CryptoServiceProvider provider = new MD5CryptoServiceProvider();
-            return Convert.ToBase64String(provider.ComputeHash(data, offset, count));
+            using (MD5CryptoServiceProvider provider = new MD5CryptoServiceProvider())
+            {
+                return Convert.ToBase64String(provider.ComputeHash(data, offset, count));
+            }
         }
 
         public void SearchMp3FrameHeader(byte[] Info, int index)
@@ -919,13 +932,13 @@ namespace ID3
             {
                 string str2;
                 string str = string.Empty;
-                if ((str2 = this.channelModeBits) == null)
+                if ((str2 = this.copyrightBit) == null)
                 {
                     return str;
                 }
-                if (str2 != "00")
+                if (str2 != "0")
                 {
-                    if (str2 == "01")
+                    if (str2 == "1")
                     {
                         str = "合法";
                     }
@@ -972,16 +985,16 @@ namespace ID3
                     }
                     else if (this.layerBits == "11")
                     {
-                        num2 = 0x18L;
+                        num2 = 0x30L;
                     }
                     else
                     {
-                        num2 = 0x48L;
+                        num2 = (this.layerBits == "10") ? 0x90L : 0x48L;
                     }
                     // The coefficients are samples per frame / 8 for the header read, and the
-                    // division is integer. 144 × 128000 / 44100 + 1 = 418. A zero Sampling throws
-                    // into the catch and returns -1.
-                    num = Convert.ToInt64((num2 * this.BitRate) / this.Sampling + 1L);
+                    // division is integer. 144 × 128000 / 44100 = 417, plus 1 when padded. A zero
+                    // Sampling throws into the catch and returns -1.
+                    num = Convert.ToInt64((num2 * this.BitRate) / this.Sampling + this.Padding);
                 }
                 catch
                 {
@@ -1089,13 +1102,13 @@ namespace ID3
             {
                 string str2;
                 string str = string.Empty;
-                if ((str2 = this.channelModeBits) == null)
+                if ((str2 = this.originalBit) == null)
                 {
                     return str;
                 }
-                if (str2 != "00")
+                if (str2 != "0")
                 {
-                    if (str2 == "01")
+                    if (str2 == "1")
                     {
                         str = "原版";
                     }

@@ -92,6 +92,13 @@ namespace ID3.Tests
             Assert.Equal(128000, info.BitRate);
             Assert.Equal(44100, info.Sampling);
             Assert.Equal(1, info.Padding);
+            Assert.Equal(("不合法", "原版", 418L), (info.CopyRight, info.Original, info.FrameLength));
+
+            MediaInfo copyrighted = new MediaInfo(Frames(5, 417, new byte[] { 0xFF, 0xFB, 0x90, 0x48 }));
+            Assert.Equal(("合法", "非原版", 417L), (copyrighted.CopyRight, copyrighted.Original, copyrighted.FrameLength));
+
+            // MPEG-2 Layer II, 64 kbit/s, 24 kHz: 1152 samples, so 384-byte frames.
+            Assert.Equal(384, new MediaInfo(Frames(5, 384, new byte[] { 0xFF, 0xF5, 0x84, 0xC4 })).FrameLength);
         }
 
         [Fact]
@@ -107,6 +114,16 @@ namespace ID3.Tests
 
             byte[] broken = Frames(10, 417, Joint).Concat(new byte[100]).Concat(Frames(10, 417, Joint)).ToArray();
             Assert.Equal((broken.Length - 1) * 8 / 128000.0, new MediaInfo(broken).Duration, 4);
+
+            // Marks after each FF FD and at the scan end (12) are 4 apart; a final FF is not read past.
+            byte[] spacing = new byte[14];
+            spacing[3] = spacing[7] = spacing[13] = 0xFF;
+            spacing[4] = spacing[8] = 0xFD;
+            Assert.True(new MediaInfo(0, 0, 0).IsConstantFrameSpacing(spacing));
+            spacing[7] = 0;
+            spacing[8] = 0xFF;
+            spacing[9] = 0xFD;
+            Assert.False(new MediaInfo(0, 0, 0).IsConstantFrameSpacing(spacing));
 
             MediaInfo unloaded = FromFile(Frames(10, 417, Joint), false);
             Assert.Equal(0, unloaded.Duration);
@@ -130,6 +147,19 @@ namespace ID3.Tests
 
             MediaInfo file = FromFile(buffer, true);
             Assert.Equal((info.Head, info.Mp3Begin, info.Tail, info.DNA, info.Hash, info.Duration), (file.Head, file.Mp3Begin, file.Tail, file.DNA, file.Hash, file.Duration));
+
+            // A 4618-byte ID3v2 tag (size 00 00 24 00, 4608 bytes of padding) before 20 padded frames.
+            byte[] id3 = new byte[4618];
+            Put(id3, 0, "ID3");
+            id3[8] = 36;
+            MediaInfo padded = new MediaInfo(id3.Concat(Frames(20, 418, new byte[] { 0xFF, 0xFB, 0x92, 0x64 })).ToArray());
+            Assert.Equal(4618, padded.Mp3Begin);
+            Assert.Equal(20 * 1152 / 44100.0, padded.Duration, 6);
+
+            // The same 100-byte APE tag in front of the audio.
+            byte[] leading = buffer.Skip(buffer.Length - 228).Take(100).Concat(audio).ToArray();
+            MediaInfo ape = new MediaInfo(leading);
+            Assert.Equal((100, new MediaInfo(audio).DNA), (ape.Mp3Begin, ape.DNA));
         }
 
         [Fact]
