@@ -644,22 +644,6 @@ namespace ID3
             return num;
         }
 
-        private int ReadBigEndianInt32(byte[] data, int offset)
-        {
-            int num = 0;
-            try
-            {
-                // BitConverter reads little-endian on the usual .NET platforms, so reversing the
-                // bytes gives a big-endian read. Out-of-range offsets return 0.
-                byte[] buffer = new byte[] { data[offset + 3], data[offset + 2], data[offset + 1], data[offset + 0] };
-                num = BitConverter.ToInt32(buffer, 0);
-            }
-            catch
-            {
-            }
-            return num;
-        }
-
         private void SkipId3v2Tag(byte[] data, ref int position)
         {
             if (Encoding.ASCII.GetString(data, 0, 3).ToUpper() == "ID3")

@@ -12,6 +12,9 @@ namespace ID3.Tests
         // MPEG-1 Layer III, 128 kbit/s, 44.1 kHz, joint stereo: 417-byte frames of 1152 samples.
         private static readonly byte[] Joint = { 0xFF, 0xFB, 0x90, 0x64 };
 
+        // The same with the padding bit set: 418-byte frames.
+        private static readonly byte[] Padded = { 0xFF, 0xFB, 0x92, 0x64 };
+
         private static byte[] Frames(int count, int length, byte[] header)
         {
             byte[] data = new byte[count * length];
@@ -85,7 +88,7 @@ namespace ID3.Tests
         [Fact]
         public void FileReadsFrameFormat()
         {
-            MediaInfo info = FromFile(Frames(5, 418, new byte[] { 0xFF, 0xFB, 0x92, 0x64 }), true);
+            MediaInfo info = FromFile(Frames(5, 418, Padded), true);
 
             Assert.Equal("MPEG-1", info.MpegVersion);
             Assert.Equal("Layer 3", info.LayerVersion);
@@ -119,11 +122,12 @@ namespace ID3.Tests
             byte[] spacing = new byte[14];
             spacing[3] = spacing[7] = spacing[13] = 0xFF;
             spacing[4] = spacing[8] = 0xFD;
-            Assert.True(new MediaInfo(0, 0, 0).IsConstantFrameSpacing(spacing));
+            MediaInfo preset = new MediaInfo(0, 0, 0);
+            Assert.True(preset.IsConstantFrameSpacing(spacing));
             spacing[7] = 0;
             spacing[8] = 0xFF;
             spacing[9] = 0xFD;
-            Assert.False(new MediaInfo(0, 0, 0).IsConstantFrameSpacing(spacing));
+            Assert.False(preset.IsConstantFrameSpacing(spacing));
 
             MediaInfo unloaded = FromFile(Frames(10, 417, Joint), false);
             Assert.Equal(0, unloaded.Duration);
@@ -152,7 +156,7 @@ namespace ID3.Tests
             byte[] id3 = new byte[4618];
             Put(id3, 0, "ID3");
             id3[8] = 36;
-            MediaInfo padded = new MediaInfo(id3.Concat(Frames(20, 418, new byte[] { 0xFF, 0xFB, 0x92, 0x64 })).ToArray());
+            MediaInfo padded = new MediaInfo(id3.Concat(Frames(20, 418, Padded)).ToArray());
             Assert.Equal(4618, padded.Mp3Begin);
             Assert.Equal(20 * 1152 / 44100.0, padded.Duration, 6);
 
