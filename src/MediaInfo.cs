@@ -104,7 +104,7 @@ namespace ID3
                 this.fileName = file;
                 this.loadPlayTime = loadPlayTime;
                 byte[] buffer = null;
-                using (TagStream stream = new TagStream(file, System.IO.FileMode.Open))
+                using (System.IO.FileStream stream = new System.IO.FileStream(file, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
                     buffer = new byte[stream.Length];
                     stream.Read(buffer, 0, buffer.Length);
@@ -445,7 +445,7 @@ namespace ID3
             {
                 int num2;
                 byte[] buffer = null;
-                using (TagStream stream = new TagStream(this.fileName, System.IO.FileMode.Open))
+                using (System.IO.FileStream stream = new System.IO.FileStream(this.fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
                     buffer = new byte[stream.Length];
                     stream.Read(buffer, 0, buffer.Length);
