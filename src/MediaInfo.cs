@@ -110,7 +110,6 @@ namespace ID3
                     stream.Read(buffer, 0, buffer.Length);
                 }
                 this.Load(buffer);
-                buffer = null;
             }
             catch (Exception)
             {
@@ -150,7 +149,6 @@ namespace ID3
         public bool CheckXingHead(byte[] info, int frameHead)
         {
             int offset = this.GetXingOffset();
-            Encoding.ASCII.GetString(info, frameHead + offset, 4);
             int num2 = frameHead + offset;
             if ((((info[num2] == 0x58) && (info[num2 + 1] == 0x69)) && ((info[num2 + 2] == 110) && (info[num2 + 3] == 0x67))) || (((info[num2] == 0x49) && (info[num2 + 1] == 110)) && ((info[num2 + 2] == 0x66) && (info[num2 + 3] == 0x6f))))
             {
@@ -366,8 +364,7 @@ namespace ID3
             int num = -1;
             try
             {
-                byte[] buffer2;
-                buffer2 = BitConverter.GetBytes(BitConverter.ToInt32(info, xingHead + 4));
+                byte[] buffer2 = BitConverter.GetBytes(BitConverter.ToInt32(info, xingHead + 4));
                 Array.Reverse(buffer2);
                 // The flags word is big-endian. Bit 0 set means the frame count field at
                 // xingHead+8 is present; without it the method returns -1, and GetMp3Duration then
@@ -380,7 +377,7 @@ namespace ID3
                 num = ((((buffer[0] & 0xff) << 0x18) | ((buffer[1] & 0xff) << 0x10)) | ((buffer[2] & 0xff) << 8)) | (buffer[3] & 0xff);
                 // Needs 250 bytes from xingHead. A shorter tail throws into the catch, which
                 // returns the frame count without a LAME tag.
-                int num2 = Encoding.ASCII.GetString(info, xingHead, 250).ToUpper().ToUpper().IndexOf("LAME");
+                int num2 = Encoding.ASCII.GetString(info, xingHead, 250).ToUpper().IndexOf("LAME");
                 if (num2 > 0)
                 {
                     // lameTag is set only when the four characters after "LAME" convert to a
@@ -914,15 +911,14 @@ namespace ID3
         {
             get
             {
-                string str2;
                 string str = string.Empty;
-                if ((str2 = this.copyrightBit) == null)
+                if (this.copyrightBit == null)
                 {
                     return str;
                 }
-                if (str2 != "0")
+                if (this.copyrightBit != "0")
                 {
-                    if (str2 == "1")
+                    if (this.copyrightBit == "1")
                     {
                         str = "合法";
                     }
@@ -978,7 +974,7 @@ namespace ID3
                     // The coefficients are samples per frame / 8 for the header read, and the
                     // division is integer. 144 × 128000 / 44100 = 417, plus 1 when padded. A zero
                     // Sampling throws into the catch and returns -1.
-                    num = Convert.ToInt64((num2 * this.BitRate) / this.Sampling + this.Padding);
+                    num = (num2 * this.BitRate) / this.Sampling + this.Padding;
                 }
                 catch
                 {
@@ -1015,10 +1011,6 @@ namespace ID3
         {
             get
             {
-                if (string.IsNullOrEmpty(this.lameTag))
-                {
-                    this.lameTag = "";
-                }
                 return this.lameTag;
             }
         }
@@ -1030,15 +1022,15 @@ namespace ID3
                 string str = string.Empty;
                 if (this.layerBits == "11")
                 {
-                    return (str + "Layer 1");
+                    return "Layer 1";
                 }
                 if (this.layerBits == "10")
                 {
-                    return (str + "Layer 2");
+                    return "Layer 2";
                 }
                 if (this.layerBits == "01")
                 {
-                    str = str + "Layer 3";
+                    str = "Layer 3";
                 }
                 return str;
             }
@@ -1066,15 +1058,15 @@ namespace ID3
                 string str = string.Empty;
                 if (this.versionBits == "11")
                 {
-                    return (str + "MPEG-1");
+                    return "MPEG-1";
                 }
                 if (this.versionBits == "10")
                 {
-                    return (str + "MPEG-2");
+                    return "MPEG-2";
                 }
                 if (this.versionBits == "00")
                 {
-                    str = str + "MPEG-2.5";
+                    str = "MPEG-2.5";
                 }
                 return str;
             }
@@ -1084,15 +1076,14 @@ namespace ID3
         {
             get
             {
-                string str2;
                 string str = string.Empty;
-                if ((str2 = this.originalBit) == null)
+                if (this.originalBit == null)
                 {
                     return str;
                 }
-                if (str2 != "0")
+                if (this.originalBit != "0")
                 {
-                    if (str2 == "1")
+                    if (this.originalBit == "1")
                     {
                         str = "原版";
                     }
@@ -1127,23 +1118,22 @@ namespace ID3
         {
             get
             {
-                string str2;
                 string str = string.Empty;
-                if ((str2 = this.channelModeBits) != null)
+                if (this.channelModeBits != null)
                 {
-                    if (str2 == "00")
+                    if (this.channelModeBits == "00")
                     {
                         return "立体声";
                     }
-                    if (str2 == "01")
+                    if (this.channelModeBits == "01")
                     {
                         return "联合立体声";
                     }
-                    if (str2 == "10")
+                    if (this.channelModeBits == "10")
                     {
                         return "双声道";
                     }
-                    if (str2 == "11")
+                    if (this.channelModeBits == "11")
                     {
                         str = "单声道";
                     }
