@@ -149,22 +149,22 @@ namespace ID3
         public bool CheckXingHead(byte[] info, int frameHead)
         {
             int offset = this.GetXingOffset();
-            int num2 = frameHead + offset;
-            if ((((info[num2] == 0x58) && (info[num2 + 1] == 0x69)) && ((info[num2 + 2] == 110) && (info[num2 + 3] == 0x67))) || (((info[num2] == 0x49) && (info[num2 + 1] == 110)) && ((info[num2 + 2] == 0x66) && (info[num2 + 3] == 0x6f))))
+            int position = frameHead + offset;
+            if ((((info[position] == 0x58) && (info[position + 1] == 0x69)) && ((info[position + 2] == 110) && (info[position + 3] == 0x67))) || (((info[position] == 0x49) && (info[position + 1] == 110)) && ((info[position + 2] == 0x66) && (info[position + 3] == 0x6f))))
             {
                 this.xingHead = frameHead + offset;
                 return true;
             }
-            num2 += 4;
+            position += 4;
             for (int i = 0; i < 250; i++)
             {
-                if ((((info[num2] == 0x58) && (info[num2 + 1] == 0x69)) && ((info[num2 + 2] == 110) && (info[num2 + 3] == 0x67))) || (((info[num2] == 0x49) && (info[num2 + 1] == 110)) && ((info[num2 + 2] == 0x66) && (info[num2 + 3] == 0x6f))))
+                if ((((info[position] == 0x58) && (info[position + 1] == 0x69)) && ((info[position + 2] == 110) && (info[position + 3] == 0x67))) || (((info[position] == 0x49) && (info[position + 1] == 110)) && ((info[position + 2] == 0x66) && (info[position + 3] == 0x6f))))
                 {
-                    this.xingHead = num2;
+                    this.xingHead = position;
                     this.xingAfterHeader = true;
                     return true;
                 }
-                num2++;
+                position++;
             }
             return false;
         }
@@ -181,21 +181,21 @@ namespace ID3
 
         /// <summary>
         /// Searches backwards for "APETAG" twice, with the second search starting just before the
-        /// first match. num3 counts every byte stepped over in both searches, and 121 is taken off
-        /// when any match was found.
+        /// first match. skipped counts every byte stepped over in both searches, and 121 is taken
+        /// off when any match was found.
         /// </summary>
         public int GetAPELength(byte[] Info)
         {
-            int num = 0;
+            int searches = 0;
             int index = Info.Length - 1;
-            int num3 = 0;
-            bool flag = false;
-            while (num != 2)
+            int skipped = 0;
+            bool anyFound = false;
+            while (searches != 2)
             {
                 bool found = true;
                 while ((Info[index] != 'G') || ((((Info[index - 1] != 'A') || (Info[index - 2] != 'T')) || (Info[index - 3] != 'E')) || ((Info[index - 4] != 'P') || (Info[index - 5] != 'A'))))
                 {
-                    num3++;
+                    skipped++;
                     index--;
                     if (index < 5)
                     {
@@ -206,13 +206,13 @@ namespace ID3
                 if (found)
                 {
                     index--;
-                    flag = true;
+                    anyFound = true;
                 }
-                num++;
+                searches++;
             }
-            if (flag)
+            if (anyFound)
             {
-                return (num3 - 0x79);
+                return (skipped - 0x79);
             }
             return 0;
         }
@@ -235,10 +235,10 @@ namespace ID3
 
         public string GetHashByFrameCount(byte[] buffer, int frameCount)
         {
-            int num = (this.Tail - this.mp3Begin) + 1;
-            int num2 = 0;
+            int length = (this.Tail - this.mp3Begin) + 1;
+            int frames = 0;
             int index = this.mp3Begin;
-            while (num2 < frameCount)
+            while (frames < frameCount)
             {
                 if (index >= this.Tail)
                 {
@@ -250,84 +250,84 @@ namespace ID3
                     break;
                 }
                 index += frameLength;
-                num2++;
+                frames++;
             }
             // Once the walk has moved forward, this holds. index is the first byte after the last
             // counted frame, so the hash covers mp3Begin up to index, exclusive.
-            if ((this.tail - index) < num)
+            if ((this.tail - index) < length)
             {
-                num = index - this.mp3Begin;
+                length = index - this.mp3Begin;
             }
-            return this.ComputeHash(buffer, this.mp3Begin, num);
+            return this.ComputeHash(buffer, this.mp3Begin, length);
         }
 
         public double GetMp3Duration(byte[] info)
         {
-            double num = -1.0;
+            double seconds = -1.0;
             try
             {
-                int num2;
-                int num3 = 0;
+                int frameLength;
+                int frames = 0;
                 if (this.xingHead >= 0)
                 {
                     int samplePerFrame = this.GetSamplePerFrame(this.versionBits, this.layerBits);
-                    double num5 = this.GetSamplingRate(this.versionBits, this.samplingBits);
-                    num3 = this.GetXingFrames(info, this.xingHead);
-                    if (num3 > 0)
+                    double samplingRate = this.GetSamplingRate(this.versionBits, this.samplingBits);
+                    frames = this.GetXingFrames(info, this.xingHead);
+                    if (frames > 0)
                     {
                         // Seconds = frames × samples per frame / sample rate. For example, 10000 ×
                         // 1152 / 44100 ≈ 261.2 s.
-                        num = (num3 * samplePerFrame) / num5;
+                        seconds = (frames * samplePerFrame) / samplingRate;
                     }
                     else
                     {
-                        float num7 = this.GetBitRate(this.bitRateBits, this.versionBits, this.layerBits);
+                        float bitRate = this.GetBitRate(this.bitRateBits, this.versionBits, this.layerBits);
                         // Uses the whole buffer length, tags included. For example, 4,000,000
                         // bytes / 128000 bit/s × 8 = 250 s.
-                        num = (info.Length / num7) * 8f;
+                        seconds = (info.Length / bitRate) * 8f;
                     }
                 }
                 else if (this.IsVbriHeader(info, this.mp3Begin))
                 {
                     int samplePerFrame = this.GetSamplePerFrame(this.versionBits, this.layerBits);
-                    double num9 = this.GetSamplingRate(this.versionBits, this.samplingBits);
-                    num = (this.GetVBRiFrames(info, this.mp3Begin) * samplePerFrame) / num9;
+                    double samplingRate = this.GetSamplingRate(this.versionBits, this.samplingBits);
+                    seconds = (this.GetVBRiFrames(info, this.mp3Begin) * samplePerFrame) / samplingRate;
                 }
                 else
                 {
-                    int num10 = this.mp3Begin;
-                    while (num10 < this.Tail)
+                    int position = this.mp3Begin;
+                    while (position < this.Tail)
                     {
-                        num2 = this.GetFrameLength(info, num10);
-                        if (num2 < 0)
+                        frameLength = this.GetFrameLength(info, position);
+                        if (frameLength < 0)
                         {
                             // Walking stopped on a bad header, but a valid three-frame run exists
                             // further on. The count from the walk is therefore incomplete.
-                            if (this.FindFrameChain(info, num10))
+                            if (this.FindFrameChain(info, position))
                             {
                                 this.frameChainBroken = true;
                             }
                             break;
                         }
-                        num10 += num2;
-                        num3++;
+                        position += frameLength;
+                        frames++;
                     }
-                    num2 = this.GetSamplePerFrame(this.versionBits, this.layerBits);
-                    double num8 = this.GetSamplingRate(this.versionBits, this.samplingBits);
-                    num = (num3 * num2) / num8;
+                    int samplePerFrame = this.GetSamplePerFrame(this.versionBits, this.layerBits);
+                    double samplingRate = this.GetSamplingRate(this.versionBits, this.samplingBits);
+                    seconds = (frames * samplePerFrame) / samplingRate;
                 }
                 // A broken frame chain overrides the count above. Duration becomes the audio byte
                 // span divided by the first frame's bit rate, times 8.
                 if (this.frameChainBroken)
                 {
-                    float num6 = this.GetBitRate(this.bitRateBits, this.versionBits, this.layerBits);
-                    num = ((this.tail - this.mp3Begin) / num6) * 8f;
+                    float bitRate = this.GetBitRate(this.bitRateBits, this.versionBits, this.layerBits);
+                    seconds = ((this.tail - this.mp3Begin) / bitRate) * 8f;
                 }
             }
             catch
             {
             }
-            return num;
+            return seconds;
         }
 
         /// <summary>
@@ -336,7 +336,7 @@ namespace ID3
         /// </summary>
         public int GetSamplePerFrame(string version, string layer)
         {
-            int num = -1;
+            int samples = -1;
             if (layer == "11")
             {
                 return 0x180;
@@ -347,9 +347,9 @@ namespace ID3
             }
             if (layer == "01")
             {
-                num = (version == "11") ? 0x480 : 0x240;
+                samples = (version == "11") ? 0x480 : 0x240;
             }
-            return num;
+            return samples;
         }
 
         public int GetVBRiFrames(byte[] info, int frameHead)
@@ -361,36 +361,36 @@ namespace ID3
         public int GetXingFrames(byte[] info, int xingHead)
         {
             byte[] buffer;
-            int num = -1;
+            int frames = -1;
             try
             {
-                byte[] buffer2 = BitConverter.GetBytes(BitConverter.ToInt32(info, xingHead + 4));
-                Array.Reverse(buffer2);
+                byte[] flags = BitConverter.GetBytes(BitConverter.ToInt32(info, xingHead + 4));
+                Array.Reverse(flags);
                 // The flags word is big-endian. Bit 0 set means the frame count field at
                 // xingHead+8 is present; without it the method returns -1, and GetMp3Duration then
                 // falls back to the bit rate.
-                if ((BitConverter.ToInt32(buffer2, 0) & 1) != 1)
+                if ((BitConverter.ToInt32(flags, 0) & 1) != 1)
                 {
-                    return num;
+                    return frames;
                 }
                 buffer = new byte[] { info[xingHead + 8], info[xingHead + 9], info[xingHead + 10], info[xingHead + 11] };
-                num = ((((buffer[0] & 0xff) << 0x18) | ((buffer[1] & 0xff) << 0x10)) | ((buffer[2] & 0xff) << 8)) | (buffer[3] & 0xff);
+                frames = ((((buffer[0] & 0xff) << 0x18) | ((buffer[1] & 0xff) << 0x10)) | ((buffer[2] & 0xff) << 8)) | (buffer[3] & 0xff);
                 // Needs 250 bytes from xingHead. A shorter tail throws into the catch, which
                 // returns the frame count without a LAME tag.
-                int num2 = Encoding.ASCII.GetString(info, xingHead, 250).ToUpper().IndexOf("LAME");
-                if (num2 > 0)
+                int lameIndex = Encoding.ASCII.GetString(info, xingHead, 250).ToUpper().IndexOf("LAME");
+                if (lameIndex > 0)
                 {
                     // lameTag is set only when the four characters after "LAME" convert to a
-                    // number. Otherwise the exception skips the assignment, and num keeps the
+                    // number. Otherwise the exception skips the assignment, and frames keeps the
                     // frame count already read.
-                    Convert.ToSingle(Encoding.ASCII.GetString(info, (xingHead + num2) + 4, 4).ToUpper());
-                    this.lameTag = Encoding.ASCII.GetString(info, xingHead + num2, 8).ToUpper();
+                    Convert.ToSingle(Encoding.ASCII.GetString(info, (xingHead + lameIndex) + 4, 4).ToUpper());
+                    this.lameTag = Encoding.ASCII.GetString(info, xingHead + lameIndex, 8).ToUpper();
                 }
             }
             catch
             {
             }
-            return num;
+            return frames;
         }
 
         private void Load(byte[] data)
@@ -412,10 +412,10 @@ namespace ID3
                 this.TrimApeTag(data, ref this.tail);
                 // The range is inclusive of tail, hence the +1. DNA hashes only the audio, while
                 // Hash covers the whole buffer, tags included.
-                int num = (this.tail - this.mp3Begin) + 1;
-                if (num > 0)
+                int length = (this.tail - this.mp3Begin) + 1;
+                if (length > 0)
                 {
-                    this.dna = this.ComputeHash(data, this.mp3Begin, num);
+                    this.dna = this.ComputeHash(data, this.mp3Begin, length);
                 }
                 this.hash = this.ComputeHash(data, 0, data.Length);
                 // With loadPlayTime false, duration, sampling and bitRate stay 0.
@@ -437,10 +437,10 @@ namespace ID3
         /// </summary>
         private int FindMp3Begin()
         {
-            int num = 0;
+            int begin = 0;
             try
             {
-                int num2;
+                int position;
                 byte[] buffer = null;
                 using (System.IO.FileStream stream = new System.IO.FileStream(this.fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
@@ -449,31 +449,31 @@ namespace ID3
                 }
                 if (buffer != null)
                 {
-                    num2 = 0;
-                    while (num2 <= this.mp3Begin)
+                    position = 0;
+                    while (position <= this.mp3Begin)
                     {
-                        int headLength = this.GetFrameLength(buffer, num2);
+                        int headLength = this.GetFrameLength(buffer, position);
                         if (headLength > 0)
                         {
-                            if (this.CheckXingHead(buffer, num2))
+                            if (this.CheckXingHead(buffer, position))
                             {
-                                return num2;
+                                return position;
                             }
-                            int num4 = this.GetFrameLength(buffer, num2 + headLength);
-                            if ((num4 > 0) && (this.GetFrameLength(buffer, num2 + headLength + num4) > 0))
+                            int nextLength = this.GetFrameLength(buffer, position + headLength);
+                            if ((nextLength > 0) && (this.GetFrameLength(buffer, position + headLength + nextLength) > 0))
                             {
-                                num = num2;
+                                begin = position;
                                 break;
                             }
                         }
-                        num2++;
+                        position++;
                     }
                 }
             }
             catch
             {
             }
-            return num;
+            return begin;
         }
 
         private void ReadFrameHeader(byte[] data, int offset)
@@ -496,16 +496,16 @@ namespace ID3
 
         private string GetBits(char[] bits, int start, int count)
         {
-            string str = string.Empty;
+            string result = string.Empty;
             for (int i = 0; i < count; i++)
             {
                 if ((bits.Length - start) <= i)
                 {
-                    return str;
+                    return result;
                 }
-                str = str + bits[i + start].ToString();
+                result = result + bits[i + start].ToString();
             }
-            return str;
+            return result;
         }
 
         /// <summary>
@@ -513,60 +513,60 @@ namespace ID3
         /// </summary>
         private int GetSamplingRate(string version, string samplingIndex)
         {
-            float num = -1f;
+            float kiloHertz = -1f;
             if (version == "11")
             {
                 if (samplingIndex == "00")
                 {
-                    num = 44.1f;
+                    kiloHertz = 44.1f;
                 }
                 else if (samplingIndex == "01")
                 {
-                    num = 48f;
+                    kiloHertz = 48f;
                 }
                 else if (samplingIndex == "10")
                 {
-                    num = 32f;
+                    kiloHertz = 32f;
                 }
             }
             else if (version == "10")
             {
                 if (samplingIndex == "00")
                 {
-                    num = 22.05f;
+                    kiloHertz = 22.05f;
                 }
                 else if (samplingIndex == "01")
                 {
-                    num = 24f;
+                    kiloHertz = 24f;
                 }
                 else if (samplingIndex == "10")
                 {
-                    num = 16f;
+                    kiloHertz = 16f;
                 }
             }
             else
             {
                 if (samplingIndex == "00")
                 {
-                    num = 11.025f;
+                    kiloHertz = 11.025f;
                 }
                 else if (samplingIndex == "01")
                 {
-                    num = 12f;
+                    kiloHertz = 12f;
                 }
                 else if (samplingIndex == "10")
                 {
-                    num = 8f;
+                    kiloHertz = 8f;
                 }
             }
             // Convert.ToInt32 rounds to nearest, so a float product such as 44.1 × 1000 still
             // yields 44100. An unknown sampling index yields -1.
-            return Convert.ToInt32((num > 0f) ? (num * 1000f) : num);
+            return Convert.ToInt32((kiloHertz > 0f) ? (kiloHertz * 1000f) : kiloHertz);
         }
 
         private int GetBitRate(string bitRateIndex, string version, string layer)
         {
-            int num = -1;
+            int kiloBitRate = -1;
             // A row is the position of the index in BitRateIndexes: "0001" is row 0 and "1110" is
             // row 13. Returns bit/s, or -1 when the index, version or layer has no entry.
             int row = Array.IndexOf(BitRateIndexes, bitRateIndex);
@@ -601,19 +601,19 @@ namespace ID3
                 }
                 if (column >= 0)
                 {
-                    num = BitRateTable[row, column];
+                    kiloBitRate = BitRateTable[row, column];
                 }
             }
-            if (num > 0)
+            if (kiloBitRate > 0)
             {
-                return num * 1000;
+                return kiloBitRate * 1000;
             }
-            return num;
+            return kiloBitRate;
         }
 
         private int GetFrameLength(byte[] data, int offset)
         {
-            int num = -1;
+            int length = -1;
             // Needs four readable bytes, an 11-bit sync (0xFF followed by the top three bits set)
             // and a bit rate index other than 1111. Index 0000 also ends as -1, since GetBitRate
             // has no row for it.
@@ -625,20 +625,20 @@ namespace ID3
                 string bitRateIndex = this.GetBits(array, 0x10, 4);
                 string samplingIndex = this.GetBits(array, 20, 2);
                 string padding = this.GetBits(array, 0x16, 1);
-                int num2 = this.GetBitRate(bitRateIndex, version, layer);
-                float num3 = this.GetSamplingRate(version, samplingIndex);
-                int num4 = this.GetSamplePerFrame(version, layer);
-                if (((num2 > 0) && (num3 > 0f)) && (num4 > 0))
+                int bitRate = this.GetBitRate(bitRateIndex, version, layer);
+                float samplingRate = this.GetSamplingRate(version, samplingIndex);
+                int samples = this.GetSamplePerFrame(version, layer);
+                if (((bitRate > 0) && (samplingRate > 0f)) && (samples > 0))
                 {
                     // The frame length is samples/8 × bit rate / sample rate, plus one byte when
-                    // padded. samples/8 is integer division, but num3 is a float, so the rest is
-                    // float division before Math.Floor. For MPEG-1 Layer III at 128000 bit/s and
+                    // padded. samples/8 is integer division, but samplingRate is a float, so the rest
+                    // is float division before Math.Floor. For MPEG-1 Layer III at 128000 bit/s and
                     // 44100 Hz: floor(144 × 128000 / 44100) = floor(417.96) = 417, or 418 with
                     // padding.
-                    num = (int)Math.Floor((num4 / 8) * num2 / num3) + ((padding == "1") ? 1 : 0);
+                    length = (int)Math.Floor((samples / 8) * bitRate / samplingRate) + ((padding == "1") ? 1 : 0);
                 }
             }
-            return num;
+            return length;
         }
 
         private void SkipId3v2Tag(byte[] data, ref int position)
@@ -655,16 +655,16 @@ namespace ID3
         {
             if (data.Length > (position + 0x20))
             {
-                int num;
+                int size;
                 // Skips a leading APE tag only when another "APETAGEX" lies 32 bytes before its
                 // stated end. More than 32 bytes must follow position. The size at byte 12 is
                 // little-endian and leaves out the 32-byte header.
                 if (Encoding.ASCII.GetString(data, position, 8).ToUpper() == "APETAGEX")
                 {
-                    num = BitConverter.ToInt32(data, position + 12) + 0x20;
-                    if (Encoding.ASCII.GetString(data, (position + num) - 0x20, 8).ToUpper() == "APETAGEX")
+                    size = BitConverter.ToInt32(data, position + 12) + 0x20;
+                    if (Encoding.ASCII.GetString(data, (position + size) - 0x20, 8).ToUpper() == "APETAGEX")
                     {
-                        position += num;
+                        position += size;
                     }
                 }
             }
@@ -678,10 +678,10 @@ namespace ID3
             // negative index throws.
             if (Encoding.ASCII.GetString(data, position - 0x1f, 8).ToUpper() == "APETAGEX")
             {
-                int num = BitConverter.ToInt32(data, (position - 0x1f) + 12);
-                if (Encoding.ASCII.GetString(data, (position - num) - 0x1f, 8).ToUpper() == "APETAGEX")
+                int size = BitConverter.ToInt32(data, (position - 0x1f) + 12);
+                if (Encoding.ASCII.GetString(data, (position - size) - 0x1f, 8).ToUpper() == "APETAGEX")
                 {
-                    position -= num + 0x20;
+                    position -= size + 0x20;
                 }
             }
         }
@@ -707,8 +707,8 @@ namespace ID3
             // taken as a header.
             if (headLength > 0)
             {
-                int num2 = this.GetFrameLength(data, offset + headLength);
-                if ((num2 > 0) && (this.GetFrameLength(data, (offset + headLength) + num2) > 0))
+                int nextLength = this.GetFrameLength(data, offset + headLength);
+                if ((nextLength > 0) && (this.GetFrameLength(data, (offset + headLength) + nextLength) > 0))
                 {
                     // The header at offset is read first, so GetXingOffset works from this frame's
                     // fields. When a Xing or Info tag is found, that first frame is left out of the
@@ -744,8 +744,8 @@ namespace ID3
             int headLength = this.GetFrameLength(data, offset);
             if (headLength > 0)
             {
-                int num2 = this.GetFrameLength(data, offset + headLength);
-                if ((num2 > 0) && (this.GetFrameLength(data, (offset + headLength) + num2) > 0))
+                int nextLength = this.GetFrameLength(data, offset + headLength);
+                if ((nextLength > 0) && (this.GetFrameLength(data, (offset + headLength) + nextLength) > 0))
                 {
                     return true;
                 }
@@ -768,25 +768,25 @@ namespace ID3
 
         private int GetXingOffset()
         {
-            int num;
+            int sideInfoSize;
             if (this.versionBits == "11")
             {
                 if (this.channelModeBits == "11")
                 {
-                    num = 0x11;
+                    sideInfoSize = 0x11;
                 }
                 else
                 {
-                    num = 0x20;
+                    sideInfoSize = 0x20;
                 }
             }
             else if (this.channelModeBits == "11")
             {
-                num = 9;
+                sideInfoSize = 9;
             }
             else
             {
-                num = 0x11;
+                sideInfoSize = 0x11;
             }
             // A protection bit of "0" always gives offset 6. Otherwise it is 4 header bytes plus
             // the side-info size chosen above.
@@ -794,7 +794,7 @@ namespace ID3
             {
                 return 6;
             }
-            return (4 + num);
+            return (4 + sideInfoSize);
         }
 
         public bool IsVbriHeader(byte[] info, int frameHead)
@@ -815,11 +815,11 @@ namespace ID3
 
         public double GetDurationByBitRate(byte[] info, int frameHead)
         {
-            int apelength = this.GetAPELength(info);
-            int num2 = (info.Length - 0x80) - apelength;
+            int apeLength = this.GetAPELength(info);
+            int audioLength = (info.Length - 0x80) - apeLength;
             // 128 bytes are always subtracted, whether or not a TAG block exists. The division is
             // floating point: 3,999,872 bytes at 128000 bit/s gives 249.992 s.
-            return (num2 / (double)this.BitRate) * 8;
+            return (audioLength / (double)this.BitRate) * 8;
         }
 
         /// <summary>
@@ -830,46 +830,46 @@ namespace ID3
         public bool IsConstantFrameSpacing(byte[] Info)
         {
             int index = 0;
-            bool flag = true;
-            int[] numArray = new int[Info.Length];
-            int[] numArray2 = new int[Info.Length];
-            int num = 0;
+            bool searching = true;
+            int[] marks = new int[Info.Length];
+            int[] distances = new int[Info.Length];
+            int count = 0;
             while (true)
             {
                 if ((Info[index] == 0xff) && (Info[index + 1] > 0xfb))
                 {
-                    flag = false;
+                    searching = false;
                 }
                 index++;
-                if ((index < (Info.Length - 2)) && flag)
+                if ((index < (Info.Length - 2)) && searching)
                 {
                     continue;
                 }
-                numArray[num] = index;
-                if (num > 0)
+                marks[count] = index;
+                if (count > 0)
                 {
-                    numArray2[num] = index - numArray[num - 1];
+                    distances[count] = index - marks[count - 1];
                 }
                 else
                 {
-                    numArray2[num] = index;
+                    distances[count] = index;
                 }
-                flag = true;
-                num++;
+                searching = true;
+                count++;
                 if (index >= (Info.Length - 2))
                 {
                     break;
                 }
             }
-            bool flag2 = true;
-            for (int i = 0; i < (num - 1); i++)
+            bool constant = true;
+            for (int i = 0; i < (count - 1); i++)
             {
-                if (numArray2[i] != numArray2[i + 1])
+                if (distances[i] != distances[i + 1])
                 {
-                    flag2 = false;
+                    constant = false;
                 }
             }
-            return flag2;
+            return constant;
         }
 
         /// <summary>
@@ -948,38 +948,38 @@ namespace ID3
         {
             get
             {
-                long num2;
-                long num = -1L;
+                long coefficient;
+                long length = -1L;
                 try
                 {
                     if (this.versionBits == "11")
                     {
                         if (this.layerBits == "11")
                         {
-                            num2 = 0x30L;
+                            coefficient = 0x30L;
                         }
                         else
                         {
-                            num2 = 0x90L;
+                            coefficient = 0x90L;
                         }
                     }
                     else if (this.layerBits == "11")
                     {
-                        num2 = 0x30L;
+                        coefficient = 0x30L;
                     }
                     else
                     {
-                        num2 = (this.layerBits == "10") ? 0x90L : 0x48L;
+                        coefficient = (this.layerBits == "10") ? 0x90L : 0x48L;
                     }
                     // The coefficients are samples per frame / 8 for the header read, and the
                     // division is integer. 144 × 128000 / 44100 = 417, plus 1 when padded. A zero
                     // Sampling throws into the catch and returns -1.
-                    num = (num2 * this.BitRate) / this.Sampling + this.Padding;
+                    length = (coefficient * this.BitRate) / this.Sampling + this.Padding;
                 }
                 catch
                 {
                 }
-                return num;
+                return length;
             }
         }
 
@@ -1097,12 +1097,12 @@ namespace ID3
         {
             get
             {
-                int num = 0;
+                int padding = 0;
                 if (this.paddingBit == "1")
                 {
-                    num = 1;
+                    padding = 1;
                 }
-                return num;
+                return padding;
             }
         }
 
