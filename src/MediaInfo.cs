@@ -150,7 +150,7 @@ namespace ID3
         {
             int offset = this.GetXingOffset();
             int position = frameHead + offset;
-            if ((((info[position] == 0x58) && (info[position + 1] == 0x69)) && ((info[position + 2] == 110) && (info[position + 3] == 0x67))) || (((info[position] == 0x49) && (info[position + 1] == 110)) && ((info[position + 2] == 0x66) && (info[position + 3] == 0x6f))))
+            if ((((info[position] == 'X') && (info[position + 1] == 'i')) && ((info[position + 2] == 'n') && (info[position + 3] == 'g'))) || (((info[position] == 'I') && (info[position + 1] == 'n')) && ((info[position + 2] == 'f') && (info[position + 3] == 'o'))))
             {
                 this.xingHead = frameHead + offset;
                 return true;
@@ -158,7 +158,7 @@ namespace ID3
             position += 4;
             for (int i = 0; i < 250; i++)
             {
-                if ((((info[position] == 0x58) && (info[position + 1] == 0x69)) && ((info[position + 2] == 110) && (info[position + 3] == 0x67))) || (((info[position] == 0x49) && (info[position + 1] == 110)) && ((info[position + 2] == 0x66) && (info[position + 3] == 0x6f))))
+                if ((((info[position] == 'X') && (info[position + 1] == 'i')) && ((info[position + 2] == 'n') && (info[position + 3] == 'g'))) || (((info[position] == 'I') && (info[position + 1] == 'n')) && ((info[position + 2] == 'f') && (info[position + 3] == 'o'))))
                 {
                     this.xingHead = position;
                     this.xingAfterHeader = true;
@@ -212,7 +212,7 @@ namespace ID3
             }
             if (anyFound)
             {
-                return (skipped - 0x79);
+                return (skipped - 121);
             }
             return 0;
         }
@@ -339,15 +339,15 @@ namespace ID3
             int samples = -1;
             if (layer == "11")
             {
-                return 0x180;
+                return 384;
             }
             if (layer == "10")
             {
-                return 0x480;
+                return 1152;
             }
             if (layer == "01")
             {
-                samples = (version == "11") ? 0x480 : 0x240;
+                samples = (version == "11") ? 1152 : 576;
             }
             return samples;
         }
@@ -355,7 +355,7 @@ namespace ID3
         public int GetVBRiFrames(byte[] info, int frameHead)
         {
             // Reads a big-endian count from bytes 18 to 21 after frameHead.
-            return ((((((info[frameHead + 0x12] & 0xff) << 0x18) | ((info[frameHead + 0x13] & 0xff) << 0x10)) | ((info[frameHead + 20] & 0xff) << 8)) | (info[frameHead + 0x15] & 0xff)));
+            return ((((((info[frameHead + 18] & 0xff) << 24) | ((info[frameHead + 19] & 0xff) << 16)) | ((info[frameHead + 20] & 0xff) << 8)) | (info[frameHead + 21] & 0xff)));
         }
 
         public int GetXingFrames(byte[] info, int xingHead)
@@ -374,7 +374,7 @@ namespace ID3
                     return frames;
                 }
                 buffer = new byte[] { info[xingHead + 8], info[xingHead + 9], info[xingHead + 10], info[xingHead + 11] };
-                frames = ((((buffer[0] & 0xff) << 0x18) | ((buffer[1] & 0xff) << 0x10)) | ((buffer[2] & 0xff) << 8)) | (buffer[3] & 0xff);
+                frames = ((((buffer[0] & 0xff) << 24) | ((buffer[1] & 0xff) << 16)) | ((buffer[2] & 0xff) << 8)) | (buffer[3] & 0xff);
                 // Needs 250 bytes from xingHead. A shorter tail throws into the catch, which
                 // returns the frame count without a LAME tag.
                 int lameIndex = Encoding.ASCII.GetString(info, xingHead, 250).ToUpper().IndexOf("LAME");
@@ -486,12 +486,12 @@ namespace ID3
             this.versionBits = this.GetBits(array, 11, 2);
             this.layerBits = this.GetBits(array, 13, 2);
             this.protectionBit = this.GetBits(array, 15, 1);
-            this.bitRateBits = this.GetBits(array, 0x10, 4);
+            this.bitRateBits = this.GetBits(array, 16, 4);
             this.samplingBits = this.GetBits(array, 20, 2);
-            this.paddingBit = this.GetBits(array, 0x16, 1);
-            this.channelModeBits = this.GetBits(array, 0x18, 2);
-            this.copyrightBit = this.GetBits(array, 0x1c, 1);
-            this.originalBit = this.GetBits(array, 0x1d, 1);
+            this.paddingBit = this.GetBits(array, 22, 1);
+            this.channelModeBits = this.GetBits(array, 24, 2);
+            this.copyrightBit = this.GetBits(array, 28, 1);
+            this.originalBit = this.GetBits(array, 29, 1);
         }
 
         private string GetBits(char[] bits, int start, int count)
@@ -617,14 +617,14 @@ namespace ID3
             // Needs four readable bytes, an 11-bit sync (0xFF followed by the top three bits set)
             // and a bit rate index other than 1111. Index 0000 also ends as -1, since GetBitRate
             // has no row for it.
-            if (((data.Length > (offset + 3)) && (data[offset] == 0xff)) && (((data[offset + 1] & 0xe0) == 0xe0) && ((data[offset + 2] & 0xf0) != 240)))
+            if (((data.Length > (offset + 3)) && (data[offset] == 0xff)) && (((data[offset + 1] & 0xe0) == 0xe0) && ((data[offset + 2] & 0xf0) != 0xf0)))
             {
                 char[] array = (Convert.ToString(data[offset], 2).PadLeft(8, '0') + Convert.ToString(data[offset + 1], 2).PadLeft(8, '0') + Convert.ToString(data[offset + 2], 2).PadLeft(8, '0') + Convert.ToString(data[offset + 3], 2).PadLeft(8, '0')).ToCharArray();
                 string version = this.GetBits(array, 11, 2);
                 string layer = this.GetBits(array, 13, 2);
-                string bitRateIndex = this.GetBits(array, 0x10, 4);
+                string bitRateIndex = this.GetBits(array, 16, 4);
                 string samplingIndex = this.GetBits(array, 20, 2);
-                string padding = this.GetBits(array, 0x16, 1);
+                string padding = this.GetBits(array, 22, 1);
                 int bitRate = this.GetBitRate(bitRateIndex, version, layer);
                 float samplingRate = this.GetSamplingRate(version, samplingIndex);
                 int samples = this.GetSamplePerFrame(version, layer);
@@ -773,11 +773,11 @@ namespace ID3
             {
                 if (this.channelModeBits == "11")
                 {
-                    sideInfoSize = 0x11;
+                    sideInfoSize = 17;
                 }
                 else
                 {
-                    sideInfoSize = 0x20;
+                    sideInfoSize = 32;
                 }
             }
             else if (this.channelModeBits == "11")
@@ -786,7 +786,7 @@ namespace ID3
             }
             else
             {
-                sideInfoSize = 0x11;
+                sideInfoSize = 17;
             }
             // A protection bit of "0" always gives offset 6. Otherwise it is 4 header bytes plus
             // the side-info size chosen above.
@@ -956,20 +956,20 @@ namespace ID3
                     {
                         if (this.layerBits == "11")
                         {
-                            coefficient = 0x30L;
+                            coefficient = 48L;
                         }
                         else
                         {
-                            coefficient = 0x90L;
+                            coefficient = 144L;
                         }
                     }
                     else if (this.layerBits == "11")
                     {
-                        coefficient = 0x30L;
+                        coefficient = 48L;
                     }
                     else
                     {
-                        coefficient = (this.layerBits == "10") ? 0x90L : 0x48L;
+                        coefficient = (this.layerBits == "10") ? 144L : 72L;
                     }
                     // The coefficients are samples per frame / 8 for the header read, and the
                     // division is integer. 144 × 128000 / 44100 = 417, plus 1 when padded. A zero
