@@ -360,7 +360,6 @@ namespace ID3
 
         public int GetXingFrames(byte[] info, int xingHead)
         {
-            byte[] buffer;
             int frames = -1;
             try
             {
@@ -373,8 +372,7 @@ namespace ID3
                 {
                     return frames;
                 }
-                buffer = new byte[] { info[xingHead + 8], info[xingHead + 9], info[xingHead + 10], info[xingHead + 11] };
-                frames = ((((buffer[0] & 0xff) << 24) | ((buffer[1] & 0xff) << 16)) | ((buffer[2] & 0xff) << 8)) | (buffer[3] & 0xff);
+                frames = ((((info[xingHead + 8] & 0xff) << 24) | ((info[xingHead + 9] & 0xff) << 16)) | ((info[xingHead + 10] & 0xff) << 8)) | (info[xingHead + 11] & 0xff);
                 // Needs 250 bytes from xingHead. A shorter tail throws into the catch, which
                 // returns the frame count without a LAME tag.
                 int lameIndex = Encoding.ASCII.GetString(info, xingHead, 250).ToUpper().IndexOf("LAME");
@@ -440,7 +438,6 @@ namespace ID3
             int begin = 0;
             try
             {
-                int position;
                 byte[] buffer = null;
                 using (System.IO.FileStream stream = new System.IO.FileStream(this.fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
@@ -449,7 +446,7 @@ namespace ID3
                 }
                 if (buffer != null)
                 {
-                    position = 0;
+                    int position = 0;
                     while (position <= this.mp3Begin)
                     {
                         int headLength = this.GetFrameLength(buffer, position);
