@@ -721,14 +721,11 @@ namespace ID3
                     }
                     this.head = offset;
                     // When the tag was found by the forward scan and not at the side-info
-                    // position, the header fields are read from mp3Begin rather than from offset.
+                    // position, the header fields are read again from mp3Begin rather than from
+                    // offset.
                     if (this.xingAfterHeader)
                     {
                         this.ReadFrameHeader(data, this.mp3Begin);
-                    }
-                    else
-                    {
-                        this.ReadFrameHeader(data, offset);
                     }
                     return true;
                 }
