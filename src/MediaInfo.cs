@@ -266,7 +266,6 @@ namespace ID3
             double seconds = -1.0;
             try
             {
-                int frameLength;
                 int frames = 0;
                 if (this.xingHead >= 0)
                 {
@@ -298,7 +297,7 @@ namespace ID3
                     int position = this.mp3Begin;
                     while (position < this.Tail)
                     {
-                        frameLength = this.GetFrameLength(info, position);
+                        int frameLength = this.GetFrameLength(info, position);
                         if (frameLength < 0)
                         {
                             // Walking stopped on a bad header, but a valid three-frame run exists
